@@ -5,6 +5,32 @@ using UnityEngine;
 namespace VelraDex
 {
 
+    //! mesh quality of one level of detail, from the highest down
+    public enum MeshQualityPresets
+    {
+        VERY_HIGH = 0,
+        HIGH = 1,
+        MEDIUM = 2,
+        LOW = 3,
+    }
+
+    //! how the tree (or hierarchy) of the model is simplified at import
+    public enum TreeProcessType
+    {
+        NONE = 0,
+        CLEAN_INTERMEDIARY_NODES = 1,
+        MERGE_BY_MATERIAL = 2,
+        FLATTEN = 3,
+    }
+
+    //! where the levels of detail are put in the tree
+    public enum LODsMode
+    {
+        NONE = 0,
+        ROOT = 1,
+        LEAVES = 2,
+    }
+
     /// <summary>
     /// Serializable so Unity can store a list of these inside EvnoTecSettings; each entry holds
     /// one level of detail's start point and quality preset.
