@@ -101,7 +101,7 @@ namespace EvnoTec.Tests
         [Fact]
         public void ImportsAFileAndNamesWhatItCannotRead()
         {
-            int root = import("import", TRIANGLE);
+            int root = import("import", TRIANGLE.TrimEnd());
             Assert.Equal(getSceneRoot(), root);
             Assert.Equal(1.0, getProgress());
             Assert.Equal("done", getProgressStatus());

@@ -220,8 +220,11 @@ void readMaterials(const std::string& path, std::map<std::string, int>& named)
             std::string image;
             while (words >> image) {}
             m->texture = stem(image);
-            mkdir((resourcesFolder + "/tmp").c_str(), 0755);
-            m->textureCopied = !resourcesFolder.empty() && copyFile(folderOf(path) + image, resourcesFolder + "/tmp/" + m->texture + ".jpg");
+            if (!resourcesFolder.empty())
+            {
+                mkdir((resourcesFolder + "/tmp").c_str(), 0755);
+                m->textureCopied = copyFile(folderOf(path) + image, resourcesFolder + "/tmp/" + m->texture + ".jpg");
+            }
         }
     }
 }
@@ -322,11 +325,13 @@ int importObj(const std::string& path)
     std::vector<Object> objects;
     std::map<std::string, int> materials;
     int material = 0, lineNumber = 0;
+    size_t read = 0;
     std::string line, key;
     while (std::getline(lines, line))
     {
         lineNumber++;
-        progress = text.empty() ? 1 : (double)lines.tellg() / text.size();
+        read += line.size() + 1;
+        progress = std::min(1.0, (double)read / text.size());
         std::istringstream words(line);
         if (!(words >> key))
             continue;
@@ -381,6 +386,7 @@ int importObj(const std::string& path)
         if (!object.faces.empty())
             addObject(object, tessellate(object, v, vt, vn));
     }
+    progress = 1;
     return 0;
 }
 
