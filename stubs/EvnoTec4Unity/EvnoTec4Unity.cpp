@@ -339,8 +339,9 @@ int importObj(const std::string& path)
         double x = 0, y = 0, z = 0;
         if (key == "v" || key == "vn")
         {
+            std::vector<double>& list = key == "v" ? v : vn;
             words >> x >> y >> z;
-            (key == "v" ? v : vn).insert((key == "v" ? v : vn).end(), { x, y, z });
+            list.insert(list.end(), { x, y, z });
         }
         else if (key == "vt")
         {
