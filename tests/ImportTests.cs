@@ -234,6 +234,7 @@ namespace EvnoTec.Tests
             Assert.NotEmpty(getCreatedMaterials());
 
             clear();
+            Assert.Null(getLastError());
             Assert.Empty(getCreatedMaterials());
             Assert.Equal(0, getChildrenCount(new ScenePath(getSceneRoot())));
             Assert.Null(getNodeName(part.node()));

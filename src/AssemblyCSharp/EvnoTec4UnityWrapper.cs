@@ -321,7 +321,7 @@ namespace VelraDex.AssemblyCSharp
 
             if (ret == IntPtr.Zero)
             {
-                Debug.LogError(getLastError());
+                return null;
             }
 
             string retString = Marshal.PtrToStringAnsi(ret);
@@ -1112,6 +1112,12 @@ namespace VelraDex.AssemblyCSharp
                 unityMaterials = new List<Material>();
                 bool useColorBuffer = false;
                 unityMaterials.Add(getMaterial(0, out useColorBuffer));
+            }
+            else if (nbMaterials > 0)
+            {
+                EvnoTec4Unity_releaseIntArray(matList);
+                EvnoTec4Unity_releaseIntArray(matTriCount);
+                EvnoTec4Unity_releaseIntArray(matStartTri);
             }
             return mesh;
         }

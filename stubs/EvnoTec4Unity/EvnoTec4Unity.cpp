@@ -419,7 +419,7 @@ void EvnoTec4Unity_setLogFile(const char* filePath) { logFile = filePath ? fileP
 
 void EvnoTec4Unity_setResourcesFolder(const char* filePath) { resourcesFolder = filePath ? filePath : ""; }
 
-char* EvnoTec4Unity_getLastError() { return copy(lastError); }
+char* EvnoTec4Unity_getLastError() { return lastError.empty() ? nullptr : copy(lastError); }
 
 void EvnoTec4Unity_releaseString(char* str) { free(str); }
 void EvnoTec4Unity_releaseIntArray(int* arr) { free(arr); }
@@ -430,6 +430,7 @@ void EvnoTec4Unity_releaseDoublePtrArray(double** arr) { free(arr); }
 int EvnoTec4Unity_clearScene()
 {
     entities.clear();
+    lastError.clear();
     root = add(ROOT, "Root");
     return 0;
 }
