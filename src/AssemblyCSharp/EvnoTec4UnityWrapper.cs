@@ -1060,16 +1060,15 @@ namespace VelraDex.AssemblyCSharp
                     return mesh;
                 }
 
-                // The range buffers are copied and released before the loop. matStartTab receives
-                // the contents of matTriCount and matCountTab receives matStartTri, and the two
-                // are passed to fillMeshColor in that order.
+                // The range buffers are copied and released before the loop: matStartTab holds the
+                // first triangle of each material and matCountTab its triangle count.
                 mesh.subMeshCount = nbMaterials;
-                int[] matStartTab = new int[nbMaterials];
-                Marshal.Copy(matTriCount, matStartTab, 0, matStartTab.Length);
+                int[] matCountTab = new int[nbMaterials];
+                Marshal.Copy(matTriCount, matCountTab, 0, matCountTab.Length);
                 EvnoTec4Unity_releaseIntArray(matTriCount);
 
-                int[] matCountTab = new int[nbMaterials];
-                Marshal.Copy(matStartTri, matCountTab, 0, matCountTab.Length);
+                int[] matStartTab = new int[nbMaterials];
+                Marshal.Copy(matStartTri, matStartTab, 0, matStartTab.Length);
                 EvnoTec4Unity_releaseIntArray(matStartTri);
 
                 // Colors are stored per vertex. A vertex shared by triangles of two materials
@@ -1085,7 +1084,7 @@ namespace VelraDex.AssemblyCSharp
                     {
                         // The buffer holds three indices per triangle for material i and is filled
                         // in order from index 0.
-                        int[] submesh = new int[matStartTab[i] * 3];
+                        int[] submesh = new int[matCountTab[i] * 3];
                         Color color;
                         // Shaders without _Color would make reading tmat.color fail, so gray
                         // stands in for them.
@@ -1097,7 +1096,7 @@ namespace VelraDex.AssemblyCSharp
                         {
                             color = Color.gray;
                         }
-                        fillMeshColor(submesh, colors, mesh, triangles, matCountTab[i], matStartTab[i], color);
+                        fillMeshColor(submesh, colors, mesh, triangles, matStartTab[i], matCountTab[i], color);
                         mesh.SetTriangles(submesh, i);
                     }
                 }
