@@ -896,13 +896,13 @@ namespace VelraDex.AssemblyCSharp
         {
             unityMaterials = null;
             Mesh mesh = new Mesh();
-            IntPtr vtxCoordinates, normales, tangentes, uvCoordinates, texCoords, tris, matStartTri, matTriCount, matList, nbTexCoords;
+            IntPtr vtxCoordinates, normales, tangentes, uvChannels, texCoords, tris, matStartTri, matTriCount, matList, nbTexCoords;
             uint nbVertices, nbNormals, nbTangents, nbUVs, nbTriangles;
             int nbMaterials;
 
             if (EvnoTec4Unity_getTessellation(tessellation,
                 out vtxCoordinates, out nbVertices, out tris, out nbTriangles,
-                out normales, out nbNormals, out tangentes, out nbTangents, out nbUVs, out uvCoordinates, out texCoords,
+                out normales, out nbNormals, out tangentes, out nbTangents, out nbUVs, out uvChannels, out texCoords,
                 out nbTexCoords, out nbMaterials, out matList, out matStartTri, out matTriCount) != 0)
             {
                 throw new Exception("Tessellation failed with error : \"" + getLastError() + "\"");
@@ -1008,8 +1008,8 @@ namespace VelraDex.AssemblyCSharp
             if (nbUVs > 0)
             {
                 int[] channels = new int[nbUVs];
-                Marshal.Copy(uvCoordinates, channels, 0, channels.Length);
-                EvnoTec4Unity_releaseIntArray(uvCoordinates);
+                Marshal.Copy(uvChannels, channels, 0, channels.Length);
+                EvnoTec4Unity_releaseIntArray(uvChannels);
 
                 int[] channelSize = new int[nbUVs];
                 Marshal.Copy(nbTexCoords, channelSize, 0, channelSize.Length);
