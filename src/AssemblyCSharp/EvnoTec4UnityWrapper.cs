@@ -130,20 +130,12 @@ namespace VelraDex.AssemblyCSharp
 
         [DllImport(EvnoTec4Unity_dll)]
         private static extern int EvnoTec4Unity_getChildrenCount(
-            [
-                In
-                 ,
-                MarshalAs(UnmanagedType.LPArray)
-            ] int[] scenePath,
+            [In, MarshalAs(UnmanagedType.LPArray)] int[] scenePath,
             int scenePathSize);
 
         [DllImport(EvnoTec4Unity_dll)]
         private static extern int EvnoTec4Unity_getChildren(
-            [
-                In
-                 ,
-                MarshalAs(UnmanagedType.LPArray)
-            ] int[] scenePath,
+            [In, MarshalAs(UnmanagedType.LPArray)] int[] scenePath,
             int scenePathSize,
             out IntPtr childrenSizes,
             out IntPtr childrens);
@@ -219,20 +211,12 @@ namespace VelraDex.AssemblyCSharp
 
         [DllImport(EvnoTec4Unity_dll)]
         private static extern int EvnoTec4Unity_getOccurrenceMaterial(
-            [
-                In
-                 ,
-                MarshalAs(UnmanagedType.LPArray)
-            ] int[] scenePath,
+            [In, MarshalAs(UnmanagedType.LPArray)] int[] scenePath,
             int scenePathSize);
 
         [DllImport(EvnoTec4Unity_dll)]
         private static extern int EvnoTec4Unity_isHidden(
-            [
-                In
-                 ,
-                MarshalAs(UnmanagedType.LPArray)
-            ] int[] scenePath,
+            [In, MarshalAs(UnmanagedType.LPArray)] int[] scenePath,
             int scenePathSize);
 
         [DllImport(EvnoTec4Unity_dll)]
