@@ -1074,7 +1074,7 @@ namespace VelraDex.AssemblyCSharp
                         // stands in for them.
                         if (tmat.HasProperty("_Color"))
                         {
-                            color = new Color(tmat.color[0], tmat.color[1], tmat.color[2], tmat.color[3]);
+                            color = tmat.color;
                         }
                         else
                         {
