@@ -1026,7 +1026,7 @@ namespace VelraDex.AssemblyCSharp
 
             if (loadMaterial && nbMaterials > 0)
             {
-                bool useColorBuffer = false;
+                bool cloned = false;
                 unityMaterials = new List<Material>();
                 int[] materialArray = new int[nbMaterials];
                 Marshal.Copy(matList, materialArray, 0, materialArray.Length);
@@ -1037,7 +1037,7 @@ namespace VelraDex.AssemblyCSharp
                 // on this path.
                 if (nbMaterials == 1)
                 {
-                    Material pixyzmat = getMaterial(materialArray[0], out useColorBuffer);
+                    Material pixyzmat = getMaterial(materialArray[0], out cloned);
                     unityMaterials.Add(pixyzmat);
                     EvnoTec4Unity_releaseIntArray(matTriCount);
                     EvnoTec4Unity_releaseIntArray(matStartTri);
@@ -1062,7 +1062,7 @@ namespace VelraDex.AssemblyCSharp
                 Material tmat = null;
                 for (int i = 0; i < nbMaterials; i++)
                 {
-                    tmat = getMaterial(materialArray[i], out useColorBuffer);
+                    tmat = getMaterial(materialArray[i], out cloned);
                     unityMaterials.Add(tmat);
                     if (tmat != null)
                     {
@@ -1093,8 +1093,8 @@ namespace VelraDex.AssemblyCSharp
             else if (loadMaterial)
             {
                 unityMaterials = new List<Material>();
-                bool useColorBuffer = false;
-                unityMaterials.Add(getMaterial(0, out useColorBuffer));
+                bool cloned = false;
+                unityMaterials.Add(getMaterial(0, out cloned));
             }
             else if (nbMaterials > 0)
             {
