@@ -1002,7 +1002,7 @@ namespace VelraDex.AssemblyCSharp
                 IntPtr[] uvCoordsArrayPtr = new IntPtr[nbUVs];
                 Marshal.Copy(texCoords, uvCoordsArrayPtr, 0, uvCoordsArrayPtr.Length);
                 EvnoTec4Unity_releaseDoublePtrArray(texCoords);
-                for (int i = 0; (uint)i < nbUVs; i++)
+                for (int i = 0; i < nbUVs; i++)
                 {
                     int count = channelSize[i];
                     int channel = channels[i];
